@@ -1,0 +1,10 @@
+namespace IxdaTix.Properties
+{
+    internal sealed partial class Settings
+    {
+
+        public Settings()
+        {
+        }
+    }
+}
