@@ -160,10 +160,11 @@ namespace IxdaTix
             }
             else
             {
-                Properties.Settings.Default.updateIp = false;
                 controlService("stop");
+                Properties.Settings.Default.updateIp = false;
                 logAction("deactivate-updateIp");
             }
+            Properties.Settings.Default.Save();
             showErrors.Content = "The information has been saved successfully.";
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.ServiceProcess;
@@ -52,7 +53,7 @@ namespace PelsaZo
 
                     // Posts the key as form data; the response is not read, since only the request
                     // matters.
-                    var response = client.UploadValues("https://www.ixdatix.example/api/ip_update", values);
+                    var response = client.UploadValues(ConfigurationManager.AppSettings["ipUpdateUrl"], values);
                 }
             }
             catch (Exception eX)
