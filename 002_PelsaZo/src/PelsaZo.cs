@@ -40,6 +40,10 @@ namespace PelsaZo
 
         protected override void OnStop()
         {
+            if (timer != null)
+            {
+                timer.Dispose();
+            }
         }
 
         private void updateIP(Object source)
