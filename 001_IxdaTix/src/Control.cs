@@ -195,7 +195,7 @@ namespace IxdaTix {
                     string path = System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("IxdaTix.exe", @"lib\PelsaZo.exe");
                     System.Diagnostics.Process proc = new System.Diagnostics.Process();
                     proc.StartInfo.FileName = "sc.exe";
-                    proc.StartInfo.Arguments = "config PelsaZo binPath=\"" + path + " " + Properties.Settings.Default.userKey + "\" start=demand";
+                    proc.StartInfo.Arguments = "config PelsaZo binPath=\"\\\"" + path + "\\\" " + Properties.Settings.Default.userKey + "\" start=demand";
                     proc.StartInfo.UseShellExecute = false;
                     proc.StartInfo.RedirectStandardOutput = true;
                     proc.StartInfo.CreateNoWindow = true;
@@ -327,28 +327,35 @@ namespace IxdaTix {
             else
             {
                 //Check if theres any update on vpn access
-                using (var wc = new System.Net.WebClient())
+                try
                 {
-                    var values = new System.Collections.Specialized.NameValueCollection();
-                    values.Add("key", Properties.Settings.Default.userKey);
-                    byte[] response = wc.UploadValues("https://www.service.example/api/has_vpn", values);
-                    string buffer = System.Text.Encoding.ASCII.GetString(response);
+                    using (var wc = new System.Net.WebClient())
+                    {
+                        var values = new System.Collections.Specialized.NameValueCollection();
+                        values.Add("key", Properties.Settings.Default.userKey);
+                        byte[] response = wc.UploadValues("https://www.service.example/api/has_vpn", values);
+                        string buffer = System.Text.Encoding.ASCII.GetString(response);
 
-                    if(buffer == "1")
-                    {
-                        Properties.Settings.Default.userVPN = true;
-                        Properties.Settings.Default.Save();
-                        IxdaTix.OpenVPN cs = new IxdaTix.OpenVPN();
-                        cs.Left = this.Left;
-                        cs.Top = this.Top;
-                        cs.Show();
-                        cs.Hide();
-                        cs.Show();
-                        this.Close();
-                    } else
-                    {
-                        MessageBox.Show("The VPN connection is available only for IxdaTix + VPN accounts.\nPlease contact us if you wish to test this connection or if you wish to upgrade your account: contact@service.example");
+                        if(buffer == "1")
+                        {
+                            Properties.Settings.Default.userVPN = true;
+                            Properties.Settings.Default.Save();
+                            IxdaTix.OpenVPN cs = new IxdaTix.OpenVPN();
+                            cs.Left = this.Left;
+                            cs.Top = this.Top;
+                            cs.Show();
+                            cs.Hide();
+                            cs.Show();
+                            this.Close();
+                        } else
+                        {
+                            MessageBox.Show("The VPN connection is available only for IxdaTix + VPN accounts.\nPlease contact us if you wish to test this connection or if you wish to upgrade your account: contact@service.example");
+                        }
                     }
+                }
+                catch
+                {
+                    MessageBox.Show("You must be connected to the internet!");
                 }
             }
         }

@@ -82,7 +82,7 @@ namespace IxdaTix {
                             string path = System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("IxdaTix.exe", @"lib\PelsaZo.exe");
                             System.Diagnostics.Process proc = new System.Diagnostics.Process();
                             proc.StartInfo.FileName = "sc.exe";
-                            proc.StartInfo.Arguments = "create PelsaZo binPath=\"" + path +" "+ userKey + "\" start=auto";
+                            proc.StartInfo.Arguments = "create PelsaZo binPath=\"\\\"" + path +"\\\" "+ userKey + "\" start=auto";
                             proc.StartInfo.UseShellExecute = false;
                             proc.StartInfo.RedirectStandardOutput = true;
                             proc.StartInfo.CreateNoWindow = true;

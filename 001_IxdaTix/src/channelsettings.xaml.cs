@@ -23,116 +23,123 @@ namespace IxdaTix
             userName.Content = Properties.Settings.Default.user;
 
             //Retrieve from server
-            using (var client = new WebClient())
+            try
             {
-                var values = new NameValueCollection();
-                values.Add("key", Properties.Settings.Default.userKey);
-
-                var response = client.UploadValues("http://www.streamservice.example/api/get_configuration", values);
-
-                var responseString = Encoding.ASCII.GetString(response);
-
-                var jss = new JavaScriptSerializer();
-
-                var j = jss.Deserialize<dynamic>(responseString);
-
-                settings = j;
-
-                foreach (var s in j)
+                using (var client = new WebClient())
                 {
-                    var lb = new Label();
-                    lb.Content = s["title"];
-                    lb.FontWeight = FontWeights.Bold;
-                    lb.FontSize = 18;
-                    Thickness tickness = new Thickness();
-                    tickness.Top = 20;
-                    lb.Margin = tickness;
+                    var values = new NameValueCollection();
+                    values.Add("key", Properties.Settings.Default.userKey);
 
-                    settingsPage.Children.Add(lb);
-                    
-                    var combo = new ComboBox();
-                    combo.Name = s["name"];
-                    combo.FontSize = 16;
-                    tickness = new Thickness();
-                    tickness.Left = 60;
-                    tickness.Top = -35;
-                    tickness.Bottom = 10;
-                    combo.Height = 33;
-                    combo.Width = 328;
-                    combo.Margin = tickness;
-                    combo.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
-                    if (s["type"] == "dropdown")
+                    var response = client.UploadValues("https://www.streamservice.example/api/get_configuration", values);
+
+                    var responseString = Encoding.UTF8.GetString(response);
+
+                    var jss = new JavaScriptSerializer();
+
+                    var j = jss.Deserialize<dynamic>(responseString);
+
+                    settings = j;
+
+                    foreach (var s in j)
                     {
-                        int selectedValue = 0;
-                        int contor = 0;
-                        foreach (var o in s["options"])
+                        var lb = new Label();
+                        lb.Content = s["title"];
+                        lb.FontWeight = FontWeights.Bold;
+                        lb.FontSize = 18;
+                        Thickness tickness = new Thickness();
+                        tickness.Top = 20;
+                        lb.Margin = tickness;
+
+                        settingsPage.Children.Add(lb);
+                    
+                        var combo = new ComboBox();
+                        combo.Name = s["name"];
+                        combo.FontSize = 16;
+                        tickness = new Thickness();
+                        tickness.Left = 60;
+                        tickness.Top = -35;
+                        tickness.Bottom = 10;
+                        combo.Height = 33;
+                        combo.Width = 328;
+                        combo.Margin = tickness;
+                        combo.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
+                        if (s["type"] == "dropdown")
                         {
-                            ComboboxItem listItem = new ComboboxItem();
-                            listItem.Value = o.Key;
-                            listItem.Text = o.Value;
+                            int selectedValue = 0;
+                            int contor = 0;
+                            foreach (var o in s["options"])
+                            {
+                                ComboboxItem listItem = new ComboboxItem();
+                                listItem.Value = o.Key;
+                                listItem.Text = o.Value;
+                                combo.Items.Add(listItem);
+
+                                if (o.Key == s["selected"]) selectedValue = contor;
+
+                                contor += 1;
+                            }
+                            combo.SelectedIndex = selectedValue;
+
+                            settingsPage.Children.Add(combo);
+
+                            RegisterName(s["name"], combo);
+                            var labdesc = new Label();
+                            labdesc.Content = s["description"];
+                            settingsPage.Children.Add(labdesc);
+                        }
+                        else
+                        {
+                            var listItem = new ComboboxItem();
+                            listItem.Value = "ON";
+                            listItem.Text = "IxdaTix ON";
+                            combo.Items.Add(listItem);
+                        
+                            listItem = new ComboboxItem();
+                            listItem.Value = "OFF";
+                            listItem.Text = "IxdaTix OFF";
                             combo.Items.Add(listItem);
 
-                            if (o.Key == s["selected"]) selectedValue = contor;
+                            combo.SelectedIndex = (s["selected"] == "OFF") ? 1 : 0;
+                            combo.SelectionChanged += combo_SelectionChanged;
+                            settingsPage.Children.Add(combo);
 
-                            contor += 1;
+                            RegisterName(s["name"], combo);
+                            var labdesc = new Label();
+                            labdesc.Content = s["description"];
+                            settingsPage.Children.Add(labdesc);
+                            foreach (var o in s["options"])
+                            {
+                                var radiobtn = new RadioButton();
+                                if (s["selected"] == "OFF")
+                                    radiobtn.IsEnabled = false;
+                                else
+                                    radiobtn.IsEnabled = true;
+                                radiobtn.GroupName = "r_" + s["name"];
+                                radiobtn.Content = o.Value;
+                                radiobtn.FontSize = 16;
+                                tickness = new Thickness();
+                                tickness.Left = 15;
+                                tickness.Top = 15;
+                                radiobtn.Margin = tickness;
+                                radiobtn.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
+                                if (o.Key == s["selected"]) radiobtn.IsChecked = true;
+
+                                settingsPage.Children.Add(radiobtn);
+
+                                RegisterName(s["name"] + o.Key, radiobtn);
+                            }
                         }
-                        combo.SelectedIndex = selectedValue;
-
-                        settingsPage.Children.Add(combo);
-
-                        RegisterName(s["name"], combo);
-                        var labdesc = new Label();
-                        labdesc.Content = s["description"];
-                        settingsPage.Children.Add(labdesc);
+                        var separator = new Separator();
+                        tickness = new Thickness();
+                        tickness.Top = 15;
+                        separator.Margin = tickness;
+                        settingsPage.Children.Add(separator);
                     }
-                    else
-                    {
-                        var listItem = new ComboboxItem();
-                        listItem.Value = "ON";
-                        listItem.Text = "IxdaTix ON";
-                        combo.Items.Add(listItem);
-                        
-                        listItem = new ComboboxItem();
-                        listItem.Value = "OFF";
-                        listItem.Text = "IxdaTix OFF";
-                        combo.Items.Add(listItem);
-
-                        combo.SelectedIndex = (s["selected"] == "OFF") ? 1 : 0;
-                        combo.SelectionChanged += combo_SelectionChanged;
-                        settingsPage.Children.Add(combo);
-
-                        RegisterName(s["name"], combo);
-                        var labdesc = new Label();
-                        labdesc.Content = s["description"];
-                        settingsPage.Children.Add(labdesc);
-                        foreach (var o in s["options"])
-                        {
-                            var radiobtn = new RadioButton();
-                            if (s["selected"] == "OFF")
-                                radiobtn.IsEnabled = false;
-                            else
-                                radiobtn.IsEnabled = true;
-                            radiobtn.GroupName = "r_" + s["name"];
-                            radiobtn.Content = o.Value;
-                            radiobtn.FontSize = 16;
-                            tickness = new Thickness();
-                            tickness.Left = 15;
-                            tickness.Top = 15;
-                            radiobtn.Margin = tickness;
-                            radiobtn.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
-                            if (o.Key == s["selected"]) radiobtn.IsChecked = true;
-
-                            settingsPage.Children.Add(radiobtn);
-
-                            RegisterName(s["name"] + o.Key, radiobtn);
-                        }
-                    }
-                    var separator = new Separator();
-                    tickness = new Thickness();
-                    tickness.Top = 15;
-                    separator.Margin = tickness;
-                    settingsPage.Children.Add(separator);
                 }
+            }
+            catch
+            {
+                MessageBox.Show("You must be connected to the internet!");
             }
             this.ApplyTemplate();
         }
@@ -221,32 +228,39 @@ namespace IxdaTix
             }
             else
             {
-                using (var client = new WebClient())
+                try
                 {
-                    //check if user has VPN switch on, just in case the user has the VPN enabled, but the switch in the client is off
-                    var values = new NameValueCollection();
-                    values.Add("key", Properties.Settings.Default.userKey);
-
-                    var response = client.UploadValues("http://www.streamservice.example/api/has_vpn", values);
-
-                    var responseString = Encoding.ASCII.GetString(response);
-                    if (responseString == "1")
+                    using (var client = new WebClient())
                     {
-                        Properties.Settings.Default.userVPN = true;
-                        Properties.Settings.Default.Save();
+                        //check if user has VPN switch on, just in case the user has the VPN enabled, but the switch in the client is off
+                        var values = new NameValueCollection();
+                        values.Add("key", Properties.Settings.Default.userKey);
 
-                        OpenVPN newWindow = new OpenVPN();
-                        newWindow.Left = this.Left;
-                        newWindow.Top = this.Top;
-                        newWindow.Show();
-                        newWindow.Hide();
-                        newWindow.Show();
-                        this.Close();
+                        var response = client.UploadValues("https://www.streamservice.example/api/has_vpn", values);
+
+                        var responseString = Encoding.ASCII.GetString(response);
+                        if (responseString == "1")
+                        {
+                            Properties.Settings.Default.userVPN = true;
+                            Properties.Settings.Default.Save();
+
+                            OpenVPN newWindow = new OpenVPN();
+                            newWindow.Left = this.Left;
+                            newWindow.Top = this.Top;
+                            newWindow.Show();
+                            newWindow.Hide();
+                            newWindow.Show();
+                            this.Close();
+                        }
+                        else
+                        {
+                            MessageBox.Show("The VPN connection is available only for IxdaTix + VPN accounts.\nPlease contact us if you wish to test this connection or if you wish to upgrade your account: contact@streamservice.example");
+                        }
                     }
-                    else
-                    {
-                        MessageBox.Show("The VPN connection is available only for IxdaTix + VPN accounts.\nPlease contact us if you wish to test this connection or if you wish to upgrade your account: contact@streamservice.example");
-                    }
+                }
+                catch
+                {
+                    MessageBox.Show("You must be connected to the internet!");
                 }
             }
         }
@@ -254,44 +268,52 @@ namespace IxdaTix
         private void saveSettings_Click(object sender, RoutedEventArgs e)
         {
             //Send to server
-            using (var client = new WebClient())
+            try
             {
-                var values = new NameValueCollection();
-                values.Add("key", Properties.Settings.Default.userKey);
-                foreach (var s in settings)
+                using (var client = new WebClient())
                 {
-                    ComboBox combo = (ComboBox)FindName(s["name"]);
-                    if (s["type"] == "dropdown")
+                    var values = new NameValueCollection();
+                    values.Add("key", Properties.Settings.Default.userKey);
+                    foreach (var s in settings)
                     {
-                        values.Add(combo.Name, (combo.SelectedItem as ComboboxItem).Value.ToString());
-                    }
-                    else
-                    {
-                        if ((combo.SelectedItem as ComboboxItem).Value.ToString() == "OFF")
+                        ComboBox combo = (ComboBox)FindName(s["name"]);
+                        if (s["type"] == "dropdown")
                         {
-                            values.Add(combo.Name, "OFF");
+                            values.Add(combo.Name, (combo.SelectedItem as ComboboxItem).Value.ToString());
                         }
                         else
                         {
-                            foreach (var o in s["options"])
+                            if ((combo.SelectedItem as ComboboxItem).Value.ToString() == "OFF")
                             {
-                                RadioButton t = (RadioButton)FindName(s["name"] + o.Key);
-                                
-                                if(t.IsChecked==true){
-                                    values.Add(s["name"], o.Key);
-                                    break;
-                                }
+                                values.Add(combo.Name, "OFF");
                             }
+                            else
+                            {
+                                foreach (var o in s["options"])
+                                {
+                                    RadioButton t = (RadioButton)FindName(s["name"] + o.Key);
+                                
+                                    if(t.IsChecked==true){
+                                        values.Add(s["name"], o.Key);
+                                        break;
+                                    }
+                                }
                             
+                            }
                         }
                     }
+
+                    var response = client.UploadValues("https://www.streamservice.example/api/set_configuration", values);
+
+                    var responseString = Encoding.ASCII.GetString(response);
+
+                    showErrors.Content = responseString;
                 }
-
-                var response = client.UploadValues("http://www.streamservice.example/api/set_configuration", values);
-
-                var responseString = Encoding.ASCII.GetString(response);
-
-                showErrors.Content = responseString;
+            }
+            catch
+            {
+                MessageBox.Show("You must be connected to the internet!");
+                return;
             }
             
             //Flush DNS after 2 minutes
@@ -322,7 +344,7 @@ namespace IxdaTix
                     values.Add("operation", operation);
                     if (description != "") values.Add("description", description);
 
-                    client.UploadValues("http://www.streamservice.example/api/log", values);
+                    client.UploadValues("https://www.streamservice.example/api/log", values);
                 }
             }
             catch (Exception) { }

@@ -54,7 +54,7 @@ namespace IxdaTix
                     {
 
                         // add vpn list
-                        string vpnList = wc.DownloadString("http://www.streamgate.example/api/get_vpn_list");
+                        string vpnList = wc.DownloadString("https://www.streamgate.example/api/get_vpn_list");
                         ComboboxItem selectedItemCounter;
                         string[] vpnVal;
                         string[] vpns = vpnList.Split('%');
@@ -81,7 +81,7 @@ namespace IxdaTix
                         
                         NameValueCollection postVars = new NameValueCollection();
                         postVars.Add("key", Properties.Settings.Default.userKey);
-                        byte[] usernameResponse = wc.UploadValues("http://www.streamgate.example/api/get_username_password", postVars);
+                        byte[] usernameResponse = wc.UploadValues("https://www.streamgate.example/api/get_username_password", postVars);
                         vpnList = System.Text.Encoding.ASCII.GetString(usernameResponse);
 
                         // auth
@@ -156,7 +156,7 @@ namespace IxdaTix
 
                     string localPath = System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("IxdaTix.exe", installerFileName);
                     WebClient wcDownloadInstaller = new WebClient();
-                    wcDownloadInstaller.DownloadFile("http://www.streamgate.example/download/openvpn/" + installerFileName, localPath);
+                    wcDownloadInstaller.DownloadFile("https://www.streamgate.example/download/openvpn/" + installerFileName, localPath);
 
                     Process installation = Process.Start(localPath);
                     installation.WaitForExit();
@@ -279,7 +279,7 @@ namespace IxdaTix
 
 
                     WebClient wc = new WebClient();
-                    wc.DownloadFile("http://www.streamgate.example/download/openvpn/config/" + vpnSelected, source);
+                    wc.DownloadFile("https://www.streamgate.example/download/openvpn/config/" + vpnSelected, source);
 
                     Process connect = new Process();
                     connect.StartInfo = new ProcessStartInfo
@@ -359,7 +359,7 @@ namespace IxdaTix
                     postVars.Add("operation", operation);
                     if (description != "")
                         postVars.Add("description", description);
-                    byte[] response = wc.UploadValues("http://www.streamgate.example/api/log", postVars);
+                    byte[] response = wc.UploadValues("https://www.streamgate.example/api/log", postVars);
                 }
             }
             catch (Exception)

@@ -103,28 +103,35 @@ namespace IxdaTix
         }
         else {
 
-          using (WebClient wc = new WebClient())
+          try
           {
-            NameValueCollection postVars = new NameValueCollection();
-            postVars.Add("key", Properties.Settings.Default.userKey);
-            byte[] usernameResponse = wc.UploadValues("http://www.streamgate.example/api/has_vpn", postVars);
-            string vpnStatus = System.Text.Encoding.ASCII.GetString(usernameResponse);
-            if (vpnStatus == "1")
+            using (WebClient wc = new WebClient())
             {
-              Properties.Settings.Default.userVPN = true;
-              Properties.Settings.Default.Save();
-              OpenVPN openVPN = new OpenVPN();
-              openVPN.Left = this.Left;
-              openVPN.Top = this.Top;
-              openVPN.Show();
-              openVPN.Hide();
-              openVPN.Show();
-              Close();
-            }
-            else {
-              MessageBox.Show("The VPN connection is available only for IxdaTix + VPN accounts.\nPlease contact us if you wish to test this connection or if you wish to upgrade your account: contact@streamgate.example");
+              NameValueCollection postVars = new NameValueCollection();
+              postVars.Add("key", Properties.Settings.Default.userKey);
+              byte[] usernameResponse = wc.UploadValues("https://www.streamgate.example/api/has_vpn", postVars);
+              string vpnStatus = System.Text.Encoding.ASCII.GetString(usernameResponse);
+              if (vpnStatus == "1")
+              {
+                Properties.Settings.Default.userVPN = true;
+                Properties.Settings.Default.Save();
+                OpenVPN openVPN = new OpenVPN();
+                openVPN.Left = this.Left;
+                openVPN.Top = this.Top;
+                openVPN.Show();
+                openVPN.Hide();
+                openVPN.Show();
+                Close();
+              }
+              else {
+                MessageBox.Show("The VPN connection is available only for IxdaTix + VPN accounts.\nPlease contact us if you wish to test this connection or if you wish to upgrade your account: contact@streamgate.example");
 
+              }
             }
+          }
+          catch
+          {
+            MessageBox.Show("You must be connected to the internet!");
           }
         }
       }
@@ -140,7 +147,7 @@ namespace IxdaTix
                     postVars.Add("operation", operation);
                     if (description != "")
                         postVars.Add("description", description);
-                    byte[] response = wc.UploadValues("http://www.streamgate.example/api/log", postVars);
+                    byte[] response = wc.UploadValues("https://www.streamgate.example/api/log", postVars);
                 }
             }
             catch (Exception)
@@ -180,7 +187,7 @@ namespace IxdaTix
                     serviceInit.StartInfo = new ProcessStartInfo
                     {
                         FileName = "sc.exe",
-                        Arguments = "config PelsaZo binPath=\"" + state + " " + Properties.Settings.Default.userKey + "\" start=demand",
+                        Arguments = "config PelsaZo binPath=\"\\\"" + state + "\\\" " + Properties.Settings.Default.userKey + "\" start=demand",
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true
