@@ -9,7 +9,7 @@ namespace IxdaTix {
     /// <summary>
     /// Control
     /// </summary>
-    public partial class Control : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class Control : System.Windows.Window {
         
         bool detected = false;
         
@@ -36,7 +36,7 @@ namespace IxdaTix {
                         dnsItem.Text = dnsList_Line[1];
                         dnsList.Items.Add(dnsItem);
 
-                        if (dnsList_Line[0] == GetDnsAdress())
+                        if (dnsList_Line[0] == GetDnsAddress())
                         {
                             selectedIndex = i;
                             detected = true;
@@ -89,8 +89,8 @@ namespace IxdaTix {
             Properties.Settings.Default.user = "";
             Properties.Settings.Default.Save();
 
-            LoginWindow test = new LoginWindow();
-            test.Show();
+            LoginWindow loginWindow = new LoginWindow();
+            loginWindow.Show();
             this.Close();
         }
         
@@ -152,7 +152,7 @@ namespace IxdaTix {
                             newDNS["DNSServerSearchOrder"] = new string[] { };
                         else
                             newDNS["DNSServerSearchOrder"] = dns.Split(',');
-                        System.Management.ManagementBaseObject setDNS = mo.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                        mo.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
                     } catch(Exception v)
                     {
                         MessageBox.Show("Preferred DNS set failed");
@@ -166,20 +166,20 @@ namespace IxdaTix {
         // ACTIVATE PROXY
         private void activateProxy(string userPac)
         {
-            Microsoft.Win32.RegistryKey registry;
-            Microsoft.Win32.RegistryKey registry2;
-            registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
-            registry2 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Policies\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
+            Microsoft.Win32.RegistryKey internetSettings;
+            Microsoft.Win32.RegistryKey policySettings;
+            internetSettings = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+            policySettings = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Policies\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
             
 
             // Force windows to use global proxy settings
-            registry2.SetValue("ProxySettingsPerUser", 0);
+            policySettings.SetValue("ProxySettingsPerUser", 0);
 
             // Activate proxy
-            registry.SetValue("AutoConfigURL", userPac);
+            internetSettings.SetValue("AutoConfigURL", userPac);
 
-            registry.Close();
-            registry2.Close();
+            internetSettings.Close();
+            policySettings.Close();
         }
 
         //Control service
@@ -202,13 +202,13 @@ namespace IxdaTix {
                     proc.Start();
                 }
                 //Control service
-                System.Diagnostics.Process proc2 = new System.Diagnostics.Process();
-                proc2.StartInfo.FileName = "cmd.exe";
-                proc2.StartInfo.Arguments = "/C sc " + operation + " PelsaZo";
-                proc2.StartInfo.UseShellExecute = false;
-                proc2.StartInfo.RedirectStandardOutput = true;
-                proc2.StartInfo.CreateNoWindow = true;
-                proc2.Start();
+                System.Diagnostics.Process serviceControl = new System.Diagnostics.Process();
+                serviceControl.StartInfo.FileName = "cmd.exe";
+                serviceControl.StartInfo.Arguments = "/C sc " + operation + " PelsaZo";
+                serviceControl.StartInfo.UseShellExecute = false;
+                serviceControl.StartInfo.RedirectStandardOutput = true;
+                serviceControl.StartInfo.CreateNoWindow = true;
+                serviceControl.Start();
 
             }
             catch (Exception err)
@@ -247,7 +247,7 @@ namespace IxdaTix {
         }
 
         //Check active DNS
-        private static string GetDnsAdress()
+        private static string GetDnsAddress()
         {
             foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
             {
@@ -281,7 +281,7 @@ namespace IxdaTix {
                     values.Add("operation", operation);
                     if (description != "")
                         values.Add("description", description);
-                    byte[] response = wc.UploadValues("https://www.service.example/api/log", values);
+                    wc.UploadValues("https://www.service.example/api/log", values);
                 }
             }
             catch (Exception e)

@@ -7,7 +7,7 @@ namespace IxdaTix {
     /// <summary>
     /// LoginWindow
     /// </summary>
-    public partial class LoginWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class LoginWindow : System.Windows.Window {
         
         public LoginWindow()
         {
@@ -62,7 +62,7 @@ namespace IxdaTix {
                             values = new System.Collections.Specialized.NameValueCollection();
                             values.Add("key", userKey);
                             values.Add("operation", "login-succes");
-                            response = wc.UploadValues("https://www.service.example/api/log", values);
+                            wc.UploadValues("https://www.service.example/api/log", values);
                         }
                         catch (Exception e)
                         {
@@ -73,7 +73,7 @@ namespace IxdaTix {
                         Properties.Settings.Default.userKey = userKey;
                         Properties.Settings.Default.userPac = userPac;
                         Properties.Settings.Default.user = emailBox.Text;
-                        Properties.Settings.Default.userVPN = responseArray[2] == "1" ? true : false;
+                        Properties.Settings.Default.userVPN = responseArray[2] == "1";
                         Properties.Settings.Default.Save();
 
                         //Create service
