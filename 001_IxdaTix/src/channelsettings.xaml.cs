@@ -36,37 +36,35 @@ namespace IxdaTix
 
                     var jss = new JavaScriptSerializer();
 
-                    var j = jss.Deserialize<dynamic>(responseString);
+                    settings = jss.Deserialize<dynamic>(responseString);
 
-                    settings = j;
-
-                    foreach (var s in j)
+                    foreach (var s in settings)
                     {
                         var lb = new Label();
                         lb.Content = s["title"];
                         lb.FontWeight = FontWeights.Bold;
                         lb.FontSize = 18;
-                        Thickness tickness = new Thickness();
-                        tickness.Top = 20;
-                        lb.Margin = tickness;
+                        Thickness thickness = new Thickness();
+                        thickness.Top = 20;
+                        lb.Margin = thickness;
 
                         settingsPage.Children.Add(lb);
                     
                         var combo = new ComboBox();
                         combo.Name = s["name"];
                         combo.FontSize = 16;
-                        tickness = new Thickness();
-                        tickness.Left = 60;
-                        tickness.Top = -35;
-                        tickness.Bottom = 10;
+                        thickness = new Thickness();
+                        thickness.Left = 60;
+                        thickness.Top = -35;
+                        thickness.Bottom = 10;
                         combo.Height = 33;
                         combo.Width = 328;
-                        combo.Margin = tickness;
+                        combo.Margin = thickness;
                         combo.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
                         if (s["type"] == "dropdown")
                         {
                             int selectedValue = 0;
-                            int contor = 0;
+                            int index = 0;
                             foreach (var o in s["options"])
                             {
                                 ComboboxItem listItem = new ComboboxItem();
@@ -74,9 +72,9 @@ namespace IxdaTix
                                 listItem.Text = o.Value;
                                 combo.Items.Add(listItem);
 
-                                if (o.Key == s["selected"]) selectedValue = contor;
+                                if (o.Key == s["selected"]) selectedValue = index;
 
-                                contor += 1;
+                                index += 1;
                             }
                             combo.SelectedIndex = selectedValue;
 
@@ -117,10 +115,10 @@ namespace IxdaTix
                                 radiobtn.GroupName = "r_" + s["name"];
                                 radiobtn.Content = o.Value;
                                 radiobtn.FontSize = 16;
-                                tickness = new Thickness();
-                                tickness.Left = 15;
-                                tickness.Top = 15;
-                                radiobtn.Margin = tickness;
+                                thickness = new Thickness();
+                                thickness.Left = 15;
+                                thickness.Top = 15;
+                                radiobtn.Margin = thickness;
                                 radiobtn.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
                                 if (o.Key == s["selected"]) radiobtn.IsChecked = true;
 
@@ -130,9 +128,9 @@ namespace IxdaTix
                             }
                         }
                         var separator = new Separator();
-                        tickness = new Thickness();
-                        tickness.Top = 15;
-                        separator.Margin = tickness;
+                        thickness = new Thickness();
+                        thickness.Top = 15;
+                        separator.Margin = thickness;
                         settingsPage.Children.Add(separator);
                     }
                 }
@@ -148,7 +146,7 @@ namespace IxdaTix
         {
             var comboBox = (ComboBox)sender;
 
-            bool enableRadio = ((comboBox.SelectedItem as ComboboxItem).Value.ToString() == "OFF") ? false : true;
+            bool enableRadio = (comboBox.SelectedItem as ComboboxItem).Value.ToString() != "OFF";
 
             foreach (var s in settings)
             {
@@ -321,8 +319,7 @@ namespace IxdaTix
             p.StartInfo = new ProcessStartInfo
             {
                 FileName = "cmd.exe",
-                Arguments = "/C timeout /t " + 120 +
-                            " /nobreak & ipconfig /flushdns",
+                Arguments = "/C timeout /t 120 /nobreak & ipconfig /flushdns",
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 CreateNoWindow = true

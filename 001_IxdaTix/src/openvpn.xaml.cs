@@ -54,18 +54,18 @@ namespace IxdaTix
                     {
 
                         // add vpn list
-                        string vpnList = wc.DownloadString("https://www.streamgate.example/api/get_vpn_list");
-                        ComboboxItem selectedItemCounter;
+                        string response = wc.DownloadString("https://www.streamgate.example/api/get_vpn_list");
+                        ComboboxItem vpnItem;
                         string[] vpnVal;
-                        string[] vpns = vpnList.Split('%');
+                        string[] vpns = response.Split('%');
                         int selectedVPN = -1;
                         for (int i = 0; i < vpns.Length; i++)
                         {
                             vpnVal = vpns[i].Split('#');
-                            selectedItemCounter = new ComboboxItem();
-                            selectedItemCounter.Value = vpnVal[0];
-                            selectedItemCounter.Text = vpnVal[1];
-                            this.vpnList.Items.Add(selectedItemCounter);
+                            vpnItem = new ComboboxItem();
+                            vpnItem.Value = vpnVal[0];
+                            vpnItem.Text = vpnVal[1];
+                            this.vpnList.Items.Add(vpnItem);
                             if (vpnVal[0] == Properties.Settings.Default.vpn)
                             {
                                 selectedVPN = i;
@@ -82,19 +82,19 @@ namespace IxdaTix
                         NameValueCollection postVars = new NameValueCollection();
                         postVars.Add("key", Properties.Settings.Default.userKey);
                         byte[] usernameResponse = wc.UploadValues("https://www.streamgate.example/api/get_username_password", postVars);
-                        vpnList = System.Text.Encoding.ASCII.GetString(usernameResponse);
+                        response = System.Text.Encoding.ASCII.GetString(usernameResponse);
 
                         // auth
                         string authFilePath = System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("IxdaTix.exe", "auth_openvpn.txt");
                         File.Create(authFilePath).Dispose();
                         TextWriter tw = new StreamWriter(authFilePath);
-                        string[] authParts = vpnList.Split(new string[] { "[x]" }, StringSplitOptions.None);
+                        string[] authParts = response.Split(new string[] { "[x]" }, StringSplitOptions.None);
                         tw.WriteLine(authParts[0]);
                         tw.WriteLine(authParts[1]);
                         tw.Close();
 
-                        Process[] pname = Process.GetProcessesByName("openvpn");
-                        if (pname.Length == 0)
+                        Process[] openvpnProcesses = Process.GetProcessesByName("openvpn");
+                        if (openvpnProcesses.Length == 0)
                             detected = false;
                         else
                             detected = true;
@@ -196,8 +196,8 @@ namespace IxdaTix
             try
             {
                 // remove service
-                Process stopService = new Process();
-                stopService.StartInfo = new ProcessStartInfo
+                Process deleteService = new Process();
+                deleteService.StartInfo = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
                     Arguments = "/C sc delete PelsaZo",
@@ -205,7 +205,7 @@ namespace IxdaTix
                     RedirectStandardOutput = true,
                     CreateNoWindow = true
                 };
-                stopService.Start();
+                deleteService.Start();
             }
             catch (Exception)
             {
@@ -359,7 +359,7 @@ namespace IxdaTix
                     postVars.Add("operation", operation);
                     if (description != "")
                         postVars.Add("description", description);
-                    byte[] response = wc.UploadValues("https://www.streamgate.example/api/log", postVars);
+                    wc.UploadValues("https://www.streamgate.example/api/log", postVars);
                 }
             }
             catch (Exception)

@@ -8,7 +8,6 @@ namespace IxdaTix
     using System.Net;
     using System.Diagnostics;
     using System.Reflection;
-    using IxdaTix;
 
     /// <summary>
     /// Interaction logic for UpdateIp.xaml
@@ -38,8 +37,8 @@ namespace IxdaTix
             try
             {
                 // remove service
-                Process stopService = new Process();
-                stopService.StartInfo = new ProcessStartInfo
+                Process deleteService = new Process();
+                deleteService.StartInfo = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
                     Arguments = "/C sc delete PelsaZo",
@@ -47,7 +46,7 @@ namespace IxdaTix
                     RedirectStandardOutput = true,
                     CreateNoWindow = true
                 };
-                stopService.Start();
+                deleteService.Start();
             }
             catch (Exception)
             {
@@ -109,8 +108,8 @@ namespace IxdaTix
             {
               NameValueCollection postVars = new NameValueCollection();
               postVars.Add("key", Properties.Settings.Default.userKey);
-              byte[] usernameResponse = wc.UploadValues("https://www.streamgate.example/api/has_vpn", postVars);
-              string vpnStatus = System.Text.Encoding.ASCII.GetString(usernameResponse);
+              byte[] response = wc.UploadValues("https://www.streamgate.example/api/has_vpn", postVars);
+              string vpnStatus = System.Text.Encoding.ASCII.GetString(response);
               if (vpnStatus == "1")
               {
                 Properties.Settings.Default.userVPN = true;
@@ -147,7 +146,7 @@ namespace IxdaTix
                     postVars.Add("operation", operation);
                     if (description != "")
                         postVars.Add("description", description);
-                    byte[] response = wc.UploadValues("https://www.streamgate.example/api/log", postVars);
+                    wc.UploadValues("https://www.streamgate.example/api/log", postVars);
                 }
             }
             catch (Exception)
@@ -182,21 +181,21 @@ namespace IxdaTix
             {
                 if (operation == "stop")
                 {
-                    string state = System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("IxdaTix.exe", "lib\\PelsaZo.exe");
-                    Process serviceInit = new Process();
-                    serviceInit.StartInfo = new ProcessStartInfo
+                    string path = System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("IxdaTix.exe", "lib\\PelsaZo.exe");
+                    Process serviceConfig = new Process();
+                    serviceConfig.StartInfo = new ProcessStartInfo
                     {
                         FileName = "sc.exe",
-                        Arguments = "config PelsaZo binPath=\"\\\"" + state + "\\\" " + Properties.Settings.Default.userKey + "\" start=demand",
+                        Arguments = "config PelsaZo binPath=\"\\\"" + path + "\\\" " + Properties.Settings.Default.userKey + "\" start=demand",
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true
                     };
-                    serviceInit.Start();
+                    serviceConfig.Start();
                 }
 
-                Process controlService = new Process();
-                controlService.StartInfo = new ProcessStartInfo
+                Process serviceControl = new Process();
+                serviceControl.StartInfo = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
                     Arguments = "/C sc " + operation + " PelsaZo",
@@ -204,7 +203,7 @@ namespace IxdaTix
                     RedirectStandardOutput = true,
                     CreateNoWindow = true
                 };
-                controlService.Start();
+                serviceControl.Start();
             }
             catch (Exception)
             {
