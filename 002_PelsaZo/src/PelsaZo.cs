@@ -57,7 +57,7 @@ namespace PelsaZo
 
                     // Posts the key as form data; the response is not read, since only the request
                     // matters.
-                    var response = client.UploadValues(ConfigurationManager.AppSettings["ipUpdateUrl"], values);
+                    client.UploadValues(ConfigurationManager.AppSettings["ipUpdateUrl"], values);
                 }
             }
             catch (Exception eX)
